@@ -14,20 +14,20 @@ namespace TestComWriter {
 
         // Старт работы с портом. Возвращает 1 - если порт открыт успешно, 0 - если были ошибки
         public long StartComPort(int ComPortNumber) {
-            sp.BaudRate = 115200;
-            sp.DataBits = 8;
-            sp.Parity = Parity.None;
-            sp.StopBits = StopBits.One;
-            sp.ReadBufferSize = 4096;
-            sp.WriteBufferSize = 4096;
-            sp.ReadTimeout = 200;
-            sp.PortName = "COM" + ComPortNumber.ToString();
-
             try {
+                sp.BaudRate = 115200;
+                sp.DataBits = 8;
+                sp.Parity = Parity.None;
+                sp.StopBits = StopBits.One;
+                sp.ReadBufferSize = 4096;
+                sp.WriteBufferSize = 4096;
+                sp.ReadTimeout = 200;
+                sp.PortName = "COM" + ComPortNumber.ToString();
+
                 sp.Open();
             } catch {
-                // Also returns 0 when the port is already open, since Open throws in that case;
-                // callers here ignore this result and go on to write.
+                // Also returns 0 when the port is already open, since the buffer sizes and the
+                // port name can't be set then; callers here ignore this result and go on to write.
                 return 0;
             }
 
