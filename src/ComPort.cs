@@ -403,9 +403,8 @@ namespace TestComWriter {
             bytes_sent[1] = 0xF3;
             bytes_sent[2] = 0x02;
             byte[] bytes_data = Encoding.ASCII.GetBytes(data);
-            bytes_sent[3] = (byte)0x00;
-            // Single length byte with the high byte fixed at 0x00 just above; payloads over 255
-            // bytes wrap modulo 256.
+            // Two-byte payload length, high byte first, as in sendQR.
+            bytes_sent[3] = (byte)(bytes_data.Length >> 8);
             bytes_sent[4] = (byte)bytes_data.Length;
             Array.Copy(bytes_data, 0, bytes_sent, 5, bytes_data.Length);
             bytes_sent[bytes_sent.Length - 3] = 0x02; // stop
@@ -495,12 +494,9 @@ namespace TestComWriter {
             fin_data_to_send[0] = 0x02;
             fin_data_to_send[1] = 0xF2;
             fin_data_to_send[2] = 0x02;
-            // Shifting a non-negative int right by 31 always yields 0, so this high length byte is
-            // always 0x00 and only payloads up to 255 bytes are described correctly by the next
-            // byte.
-            fin_data_to_send[3] = (byte)(byte_data.Length >> 0x1f);//0x00 (value < 255 symbols)
-            // Low byte of the payload length, e.g. a 22-byte QR string gives 0x16; lengths of 256
-            // or more keep only the low 8 bits.
+            // High byte of the payload length, 0x00 below 256 bytes.
+            fin_data_to_send[3] = (byte)(byte_data.Length >> 8);//0x00 (value < 255 symbols)
+            // Low byte of the payload length, e.g. a 22-byte QR string gives 0x16.
             fin_data_to_send[4] = (byte)(byte_data.Length & 0xFF);//0x16(length qr data(length command)
             Array.Copy(byte_data, 0, fin_data_to_send, 5, byte_data.Length);
             fin_data_to_send[fin_data_to_send.Length - 3] = 0x02; // stop
