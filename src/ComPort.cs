@@ -502,7 +502,7 @@ namespace TestComWriter {
             fin_data_to_send[fin_data_to_send.Length - 3] = 0x02; // stop
             fin_data_to_send[fin_data_to_send.Length - 2] = 0xF2; // stop
             fin_data_to_send[fin_data_to_send.Length - 1] = 0x03; // stop
-            int answ = Write(fin_data_to_send, true);
+            Write(fin_data_to_send, true);
             Thread.Sleep(1000);
             tmp = Read(bytes_read);
             if (tmp == "") tmp = System.Text.Encoding.ASCII.GetString(bytes_read);
